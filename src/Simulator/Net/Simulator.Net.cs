@@ -926,13 +926,13 @@ namespace Galdetix.Helpers
 
             private static readonly string Architecture = GetArchitecture();
 
-            [System.Runtime.InteropServices.DllImport("dl")]
+            [System.Runtime.InteropServices.DllImport("libdl.so.2")]
             private static extern IntPtr dlopen(string fileName, int mode);
 
-            [System.Runtime.InteropServices.DllImport("dl")]
+            [System.Runtime.InteropServices.DllImport("libdl.so.2")]
             private static extern IntPtr dlsym(IntPtr handle, string name);
 
-            [System.Runtime.InteropServices.DllImport("dl")]
+            [System.Runtime.InteropServices.DllImport("libdl.so.2")]
             private static extern void dlclose(IntPtr handle);
 
             private IntPtr? handle;
