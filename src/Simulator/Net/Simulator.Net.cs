@@ -200,14 +200,14 @@ namespace Simulator.Net
         private bool disposedValue = false;
 
         /// <summary>
-        /// The native handle is deleted only on an explicit Dispose; a finalizer run leaves it in
-        /// place.
+        /// The native handle is deleted on both explicit disposal and finalization, guarded
+        /// against a zero handle.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
             if (!disposedValue)
             {
-                if (disposing)
+                if (handle != IntPtr.Zero)
                 {
                     NativeSimulator.RawDataProcessorDelete(handle);
                 }
@@ -604,7 +604,7 @@ namespace Simulator.Net
         private bool disposedValue = false;
 
         /// <summary>
-        /// Unlike RawDataProcessor, the handle is deleted on both explicit disposal and
+        /// As in RawDataProcessor, the handle is deleted on both explicit disposal and
         /// finalization, guarded against a zero handle.
         /// </summary>
         protected virtual void Dispose(bool disposing)
@@ -943,12 +943,13 @@ namespace Galdetix.Helpers
                 {
                     return false;
                 }
-                string fileName = System.IO.Path.GetFileName(libName);
+                string fileName = libName;
                 // A name without .so gets the lib prefix and .so suffix, as shared libraries are
-                // usually named; for example "foo" becomes "libfoo.so".
+                // usually named, and keeps its directory; for example "dir/foo" becomes
+                // "dir/libfoo.so".
                 if (!libName.EndsWith(".so"))
                 {
-                    fileName = String.Format("lib{0}.so", fileName);
+                    fileName = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(libName), String.Format("lib{0}.so", System.IO.Path.GetFileName(libName)));
                 }
                 if (!LoadFile(fileName))
                 {
@@ -989,7 +990,7 @@ namespace Galdetix.Helpers
             /// </summary>
             private static string GetArchitecture()
             {
-                System.Diagnostics.Process process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
+                using System.Diagnostics.Process process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
                     "uname",
                     "-i")
                 {
