@@ -61,7 +61,7 @@ namespace Simulator.Net
                     touchScreenParameter.data.length = (uint)tmp.Size;
                     touchScreenParameter.data.ptr = tmp.Ptr;
                 }
-                var componentPatameterList = new List<NativeSimulator.ComponentParameterAndDiagnosisDataPool>();
+                var componentParameterList = new List<NativeSimulator.ComponentParameterAndDiagnosisDataPool>();
                 var rawDiagnosisList = new List<NativeSimulator.DiagnosisHandler>();
                 var diagnosisDataPoolList = new List<DiagnosisDataPool>();
                 foreach (var p in componentParameters)
@@ -74,7 +74,7 @@ namespace Simulator.Net
                     var pool = dc.Add(new DiagnosisDataPool(256));
                     parameter.diagnosis = pool.GetDataPool();
                     diagnosisDataPoolList.Add(pool);
-                    componentPatameterList.Add(parameter);
+                    componentParameterList.Add(parameter);
                     // The index is captured per iteration as a fresh local, so each closure
                     // reports its own component position (0 for the first component, 1 for the
                     // second, and so on) rather than the final count.
@@ -119,15 +119,15 @@ namespace Simulator.Net
                             fusionDiagnosis(referencedElements);
                         }
                     });
-                var fusionDiagnosisDataPool2 = dc.Add(new DiagnosisDataPool(256));
+                var fusionDataPool = dc.Add(new DiagnosisDataPool(256));
 
                 // The native side receives pointers into buffers owned by dc, which are released
                 // when this using block ends; the pools are dumped before that point so the copies
                 // are taken while the memory is still live.
-                handle = NativeSimulator.RawDataProcessorCreate(touchScreenParameter, (byte)componentPatameterList.Count, componentPatameterList.ToArray(), outputParameter, IntPtr.Zero, fusionDiagnosisDataPool2.GetDataPool());
+                handle = NativeSimulator.RawDataProcessorCreate(touchScreenParameter, (byte)componentParameterList.Count, componentParameterList.ToArray(), outputParameter, IntPtr.Zero, fusionDataPool.GetDataPool());
                 NativeSimulator.SimulatorRawDataProcessorSetSendTouchDataCallback(handle, onReceiveTouchDataHandler);
 
-                fusionDiagnosisDataPool = fusionDiagnosisDataPool2.Dump();
+                fusionDiagnosisDataPool = fusionDataPool.Dump();
                 var l = new List<byte[]>();
                 foreach(var p in diagnosisDataPoolList)
                 {
@@ -490,7 +490,7 @@ namespace Simulator.Net
                 outputParameter.outputRange.minY = 0;
                 outputParameter.outputRange.maxY = output.Height;
 
-                var cameraParamterArray = new List<NativeSimulator.TypelessArray>();
+                var cameraParameterArray = new List<NativeSimulator.TypelessArray>();
                 foreach (var c in cameraParameters)
                 {
                     var p = new NativeSimulator.TypelessArray();
@@ -506,7 +506,7 @@ namespace Simulator.Net
                         releases.Add(p.ptr);
                         System.Runtime.InteropServices.Marshal.Copy(c.CalibratingParamter, 0, p.ptr, c.CalibratingParamter.Length);
                     }
-                    cameraParamterArray.Add(p);
+                    cameraParameterArray.Add(p);
                 }
 
                 // Kept in a field for the same reason as in RawDataProcessor: native code holds
@@ -528,7 +528,7 @@ namespace Simulator.Net
                     System.Runtime.InteropServices.Marshal.Copy(touchScreenLayout, 0, tsParameter.data.ptr, touchScreenLayout.Length);
                 }
                 // Camera count is truncated to a byte, as in RawDataProcessor.
-                handle = NativeSimulator.TouchProcessorCreate(tsParameter, (byte)cameraParameters.Length, cameraParamterArray.ToArray(), outputParameter, IntPtr.Zero);
+                handle = NativeSimulator.TouchProcessorCreate(tsParameter, (byte)cameraParameters.Length, cameraParameterArray.ToArray(), outputParameter, IntPtr.Zero);
                 NativeSimulator.SimulatorTouchProcessorSetSendTouchDataCallback(handle, onReceiveHandler);
             }
             finally
@@ -919,9 +919,9 @@ namespace Galdetix.Helpers
             {
                 internal const int Lazy = 1;            /* Lazy function call binding.  */
                 internal const int Now = 2;             /* Immediate function call binding.  */
-                internal const int BingdingMask = 3;	/* Mask of binding time.  */
+                internal const int BindingMask = 3;	/* Mask of binding time.  */
                 internal const int Noload = 4;          /* Do not load the object.  */
-                internal const int Deepbing = 8;	    /* Use deepbind.  */
+                internal const int Deepbind = 8;	    /* Use deepbind.  */
             }
 
             private static readonly string Architecture = GetArchitecture();
