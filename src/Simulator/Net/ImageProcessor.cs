@@ -5,9 +5,6 @@ using System.Runtime.InteropServices;
 
 namespace Simulator.Net
 {
-    using DiagnosisDataElement = NativeSimulator.DiagnosisDataElement;
-
-
     /// <summary>
     /// Owns one native image processor instance; diagnosis data reaches the optional handler
     /// through a native callback.
@@ -90,7 +87,7 @@ namespace Simulator.Net
                     {
                         return null;
                     }
-                    return r.Dump(0, (int)returnLength); ;
+                    return r.Dump(0, (int)returnLength);
                 }
             }
         }

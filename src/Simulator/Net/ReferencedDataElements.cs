@@ -56,11 +56,10 @@ namespace Simulator.Net
                 var result = new List<byte[]>();
                 foreach (var de in data)
                 {
-                    var v = de;
-                    var array = new byte[v.data.length];
+                    var array = new byte[de.data.length];
                     // Copies length bytes from the element's pointer, so the pointer must still be
                     // valid; a length of zero yields an empty array.
-                    Marshal.Copy(v.data.ptr, array, 0, (int)v.data.length);
+                    Marshal.Copy(de.data.ptr, array, 0, (int)de.data.length);
                     result.Add(array);
                 }
                 return result;
@@ -101,11 +100,10 @@ namespace Simulator.Net
                 }
                 foreach (var de in data)
                 {
-                    var value = de;
-                    if (value.tag == key)
+                    if (de.tag == key)
                     {
-                        var array = new byte[value.data.length];
-                        Marshal.Copy(value.data.ptr, array, 0, (int)value.data.length);
+                        var array = new byte[de.data.length];
+                        Marshal.Copy(de.data.ptr, array, 0, (int)de.data.length);
                         return array;
                     }
                 }
@@ -152,11 +150,10 @@ namespace Simulator.Net
             }
             foreach (var de in data)
             {
-                var v = de;
-                if (v.tag == key)
+                if (de.tag == key)
                 {
-                    var array = new byte[v.data.length];
-                    Marshal.Copy(v.data.ptr, array, 0, (int)v.data.length);
+                    var array = new byte[de.data.length];
+                    Marshal.Copy(de.data.ptr, array, 0, (int)de.data.length);
                     value = array;
                     return true;
                 }
@@ -199,10 +196,9 @@ namespace Simulator.Net
                 yield break;
             foreach (var de in data)
             {
-                var v = de;
-                var array = new byte[v.data.length];
-                Marshal.Copy(v.data.ptr, array, 0, (int)v.data.length);
-                yield return new KeyValuePair<uint, byte[]>(v.tag, array);
+                var array = new byte[de.data.length];
+                Marshal.Copy(de.data.ptr, array, 0, (int)de.data.length);
+                yield return new KeyValuePair<uint, byte[]>(de.tag, array);
             }
         }
 

@@ -52,7 +52,7 @@ namespace Simulator.Net
                 // allocating an empty buffer.
                 if (touchScreenLayout == null)
                 {
-                    touchScreenParameter.data.length = (uint)0;
+                    touchScreenParameter.data.length = 0;
                     touchScreenParameter.data.ptr = IntPtr.Zero;
                 }
                 else
